@@ -54,7 +54,7 @@ namespace TrucTweaks
 
             // When the other camera mod is present, no patch is added at all, so the two never
             // compete for the same camera target.
-            if (SoftDeps.Has("OpenBodyCams"))
+            if (SoftDeps.Has("Zaggy1024.OpenBodyCams"))
             {
                 Plugin.Log.LogInfo("Caméra casque : OpenBodyCams est installé, il s'en charge déjà. Miroir désactivé.");
                 return;
