@@ -38,12 +38,7 @@ public static class Program
     {
         string game = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
         Boot(game, args.Skip(1).ToArray());
-        // A player uses the terminal a moment (with LCVR, TrucTweaks' panel opens beside its keyboard).
-        var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
-        terminal.BeginUsingTerminal();
-        Engine.RunFor(1);
-        terminal.QuitTerminal(true);
-        Engine.RunFor(2);
+        Engine.RunFor(3);
         Application.Quit();
         string root = Paths.BepInExRootPath;
         Console.WriteLine("Player.log      : " + Path.Combine(game, "Player.log"));

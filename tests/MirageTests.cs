@@ -11,11 +11,12 @@ public class MirageTests
     static float R => TrucTweaks.Plugin.MirageQuietDistance.Value;
     static readonly Vector3 Dir = Vector3.back;
 
+    public MirageTests() => _ = Host.Game;
+
     static Vector3 Eye
     {
         get
         {
-            _ = Host.Game;
             var cam = StartOfRound.Instance.activeCamera;
             return (cam != null ? cam : GameNetworkManager.Instance.localPlayerController.gameplayCamera).transform.position;
         }

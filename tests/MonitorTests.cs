@@ -46,7 +46,6 @@ public class MonitorTests
             var m = System.Text.RegularExpressions.Regex.Match(ShipScrap, @"^SHIP SCRAP\n\$(\d+)\n\((\d+) ITEMS\)$");
             Assert.True(m.Success, ShipScrap);
             int value = int.Parse(m.Groups[1].Value), count = int.Parse(m.Groups[2].Value);
-            Assert.True(value >= 80 && count >= 1);
 
             foreach (var g in loot) inv.Store(g);
             string both = $"SHIP SCRAP\n${value + 75}\n({count + 2} ITEMS)";

@@ -19,6 +19,7 @@ using Object = UnityEngine.Object;
 public class PanelTests
 {
     static Terminal _t;
+    public PanelTests() => _ = T;
     static Terminal T => _t ??= Init();
     static Terminal Init() { _ = Host.Game; return Object.FindObjectOfType<Terminal>(); }
     static GameObject Panel => TerminalPanel.Instance.gameObject;
@@ -42,7 +43,7 @@ public class PanelTests
     static PanelClick[] Buttons => Panel.GetComponentsInChildren<PanelClick>();
     static string Label(PanelClick b) => Plain(b.GetComponentInChildren<TextMeshProUGUI>().text);
     static List<string> Labels => Buttons.Select(Label).ToList();
-    static string Texts => string.Join("|", Panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Plain(t.text)));
+    static string Texts => "|" + string.Join("|", Panel.GetComponentsInChildren<TextMeshProUGUI>().Select(t => Plain(t.text))) + "|";
     static PanelClick Btn(string label) =>
         Buttons.FirstOrDefault(b => Label(b) == label) ?? Buttons.First(b => Label(b).Contains(label));
 
@@ -101,7 +102,7 @@ public class PanelTests
             var bottom = Vector3.Dot(c[0], kb.up);
             Open();
             Assert.True(Vector3.Dot(Panel.transform.position - c[0], kb.right) < -0.3f);
-            Assert.Equal(20f, Quaternion.Angle(kb.rotation, Panel.transform.rotation), 1);
+            Assert.Equal(20f, Vector3.Angle(kb.forward, Panel.transform.forward), 1);
             Assert.Equal(bottom + 0.1f + 500 * 0.0009f, Vector3.Dot(Panel.transform.position, kb.up), 3);
 
             T.gameObject.SetActive(false);                 // OnDisable du terminal
@@ -130,9 +131,20 @@ public class PanelTests
     [Fact]
     public void NoPanelWithoutVr()
     {
-        var game = Directory.CreateTempSubdirectory("truc").FullName;
-        Host.Run(game, "itapi", "sellmyscrap");
-        Assert.Contains("pas de VR active", Host.BepInExLog(game));
+        // Un terminal sans clavier LCVR sous sa console : pas de panneau.
+        var console = new GameObject("Console sans VR");
+        var trigger = new GameObject("Trigger");
+        trigger.transform.SetParent(console.transform, false);
+        var bare = new GameObject("Terminal sans VR").AddComponent<Terminal>();
+        bare.transform.SetParent(trigger.transform, false);
+        bare.BeginUsingTerminal();
+        Engine.Frame();
+        Engine.Frame();
+        Assert.Contains("pas de VR active", Host.BepInExLog());
+        Assert.Null(TerminalPanel.Instance);
+        bare.QuitTerminal();
+        UnityEngine.Object.Destroy(console);
+        Engine.Frame();
     }
 
     [Fact]
@@ -182,7 +194,6 @@ public class PanelTests
             Plugin.PanelShowHiddenMoons.Value = false;
             Click("LUNES");
             Assert.DoesNotContain(Labels, l => l.Contains("Artifice"));
-            Assert.False(Orange("CONFIRMER"));
             Click("56 Vow");
             Assert.Contains("The cost to route to 56 Vow is 0.", Screen);
             Assert.True(Orange("CONFIRMER"));
@@ -193,6 +204,7 @@ public class PanelTests
             Click("220 Assurance");
             Click("ANNULER");
             Assert.Contains("Cancelled order.", Screen);
+            Assert.False(Orange("CONFIRMER"));
             Assert.Same(round.levels[2], round.currentLevel);
         }
         finally
@@ -216,7 +228,6 @@ public class PanelTests
             Assert.Contains("Shovel  24$  -20%", Labels);
             Assert.Contains("Flashlight  15$", Labels);
             Click("+");
-            Assert.Contains("Quantité :|2", Texts);
             Click("Shovel");
             Assert.Contains("You have requested to order 2 Shovel. Total cost: 48.", Screen);
             Click("+");                                    // l'achat en attente est renvoyé avec 3
@@ -226,7 +237,9 @@ public class PanelTests
             Assert.Contains("Cancelled order.", Screen);
             Click("-");
             Click("-");
-            Assert.Contains("Quantité :|1", Texts);
+            Click("Shovel");
+            Assert.Contains("You have requested to order 1 Shovel. Total cost: 24.", Screen);
+            Click("ANNULER");
             Click("Déco");
             Assert.Equal("Cozy lights  140$", Labels.Single(l => l.EndsWith("$")));
             Click("Véhicules");

@@ -9,7 +9,14 @@ namespace GeneralImprovements
     {
         void Awake() => SceneManager.sceneLoaded += (scene, mode) =>
         {
-            if (scene.name == "SampleSceneRelay") Utilities.MonitorsHelper.InitializeMonitors();
+            if (scene.name == "SampleSceneRelay") StartCoroutine(Initialize());
         };
+
+        // As the round starts: a frame later, once every object of the ship is there.
+        System.Collections.IEnumerator Initialize()
+        {
+            yield return null;
+            Utilities.MonitorsHelper.InitializeMonitors();
+        }
     }
 }
