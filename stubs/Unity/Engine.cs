@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         internal static readonly Stopwatch Clock = Stopwatch.StartNew();
         internal static int FrameCount;
-        static double _lastFrame;
         static readonly List<Object> _doomed = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -24,7 +23,6 @@ namespace UnityEngine
         public static void Start(string gameFolder)
         {
             Clock.Restart();
-            _lastFrame = 0;
             Debug.unityLogger.Open(Path.Combine(gameFolder, "Player.log"));
         }
 
@@ -32,9 +30,6 @@ namespace UnityEngine
         public static void Frame()
         {
             FrameCount++;
-            double now = Time.realtimeSinceStartupAsDouble;
-            Time.delta = (float)(now - _lastFrame);
-            _lastFrame = now;
             var all = Behaviours();
             foreach (var b in all)
                 if (Runs(b) && !b._started) { b._started = true; Send(b, "Start"); }
@@ -145,12 +140,10 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float delta;
         public static double realtimeSinceStartupAsDouble => Engine.Clock.Elapsed.TotalSeconds;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static float time => realtimeSinceStartup;
         public static float unscaledTime => realtimeSinceStartup;
-        public static float deltaTime => delta;
     }
 
     public static class Application

@@ -7,9 +7,8 @@ namespace Unity.Netcode
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager Singleton { get; private set; }
-        public bool IsHost { get; private set; }
+        public bool IsHost { get; }
         private void Awake() => Singleton = this;
-        public bool StartHost() => IsHost = true;
     }
 
     public class NetworkObject : MonoBehaviour
