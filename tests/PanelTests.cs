@@ -443,13 +443,8 @@ public class PanelTests
     [Fact]
     public void ItapiPad()
     {
-        var bought = new List<string>();
-        InteractiveCounterApplication app = null;
-        var details = new CursorMenu { Title = "Bigger lungs", elements = new[] { new CursorElement { Name = "Level 1" } } };
-        var shoes = new CursorElement { Name = "Running shoes" };
-        shoes.Action = () => bought.Add("shoes x" + shoes.Counter);
-        InteractiveTerminalManager.RegisterCommand("lgu", () => app = new InteractiveCounterApplication("Upgrades", 2,
-            new CursorElement { Name = "Bigger lungs", Action = () => app.SwitchScreen(details) }, shoes, new CursorElement { Name = "Strong legs" }));
+        int credits = T.groupCredits;
+        T.groupCredits = 300;
         try
         {
             Open();
@@ -458,26 +453,28 @@ public class PanelTests
             Click("Améliorations Lategame (lgu)");
             Engine.RunFor(0.5);                              // le menu s'ouvre, le panneau passe au pavé
             Assert.Equal(new[] { "HAUT", "BAS", "<< Page", "Page >>", "MOINS -", "PLUS +", "VALIDER", "Retour", "Quitter le menu", "CONFIRMER", "ANNULER", "FERMER X" }, Labels);
-            Assert.Contains("Upgrades  (page 1/2)\n\n> Bigger lungs  [0]", Screen);
+            Assert.Contains("Lategame Upgrades  (page 1/2)\n\n> Bigger Lungs  [0]", Screen);
             Click("BAS");
             Click("PLUS +");
             Click("PLUS +");
+            Click("PLUS +");
             Click("MOINS -");
-            Assert.Contains("> Running shoes  [1]", Screen);
+            Assert.Contains("> Running Shoes  [2]", Screen);
             Click("VALIDER");
-            Assert.Equal(new[] { "shoes x1" }, bought);
+            Assert.Equal(100, T.groupCredits);
+            Assert.Contains("> Running Shoes  [0]", Screen);
             Click("Page >>");
-            Assert.Contains("(page 2/2)\n\n> Strong legs", Screen);
+            Assert.Contains("(page 2/2)\n\n> Night Vision", Screen);
             Click("<< Page");
             Click("HAUT");
             Click("VALIDER");
-            Assert.StartsWith("\nBigger lungs\n\n> Level 1", Screen);
+            Assert.StartsWith("\nBigger Lungs\n\n> Level 1", Screen);
             Click("Retour");
-            Assert.Contains("> Bigger lungs  [0]", Screen);
+            Assert.Contains("> Bigger Lungs  [0]", Screen);
             Click("Quitter le menu");
             Assert.Contains("LUNES", Labels);
-            Assert.DoesNotContain("Upgrades", Screen);
+            Assert.DoesNotContain("Lategame Upgrades", Screen);
         }
-        finally { Quit(); }
+        finally { T.groupCredits = credits; Quit(); }
     }
 }

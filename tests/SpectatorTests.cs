@@ -1,5 +1,6 @@
 // Spectator (job 10): fog and light on death, mobs on the left trigger (SpectateEnemy's [Enemies]
-// filter), the right trigger, revive. The triggers are LCVR's methods, called as its input does.
+// filter), the right trigger, revive. Death and revive go through the game's player; the triggers
+// are LCVR's methods, called as its input does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,8 +20,8 @@ public class SpectatorTests
     static void Call(string method, params object[] args) =>
         typeof(SpectatingManager).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(Mgr, args);
 
-    static void Die() { Me.KillPlayer(Vector3.zero); Call("PlayerDeath"); }
-    static void Revive() { Me.isPlayerDead = false; Call("PlayerRevive"); }
+    static void Die() { Me.KillPlayer(Vector3.zero); Engine.Frame(); }
+    static void Revive() { Me.isPlayerDead = false; Engine.Frame(); }
 
     /// <summary>A mob of that type at that place, facing +z; with a wall 1.25 m behind it when walled.</summary>
     static EnemyAI Mob(List<GameObject> made, string type, float x, bool dead = false, bool walled = false)

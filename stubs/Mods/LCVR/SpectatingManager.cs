@@ -1,5 +1,5 @@
 // Stand-in for the LCVR mod: its spectating manager (the dead player's fog and light, the spectated
-// player cycled by the triggers, the spectator's teleport).
+// player cycled by the triggers, the spectator's teleport), following the local player's death and revive.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
@@ -12,8 +12,18 @@ namespace LCVR.Managers
         /// <summary>Fog over the spectator's view, and the spectator's own light.</summary>
         public bool FogEnabled = true, LightEnabled;
         public PlayerControllerB SpectatedPlayer { get; private set; }
+        bool _dead;
 
         static PlayerControllerB Local => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+
+        /// <summary>Death and revive, as the game sets the local player's isPlayerDead.</summary>
+        void Update()
+        {
+            var me = Local;
+            if (me == null || me.isPlayerDead == _dead) return;
+            _dead = me.isPlayerDead;
+            if (_dead) PlayerDeath(); else PlayerRevive();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ToggleFog(bool? enable = null) { FogEnabled = enable ?? !FogEnabled; }
