@@ -39,6 +39,7 @@ internal class HitchMonitor : MonoBehaviour
     int _gcInMinute;
     double _worst;
     long _mutedAtMinuteStart;
+    double _minuteStart;
     int _minute = -1;
     /// <summary>
     /// Hitch counts by duration: under 250 ms, 250 to 500 ms, 500 to 1000 ms, and 1 s or more.
@@ -118,18 +119,20 @@ internal class HitchMonitor : MonoBehaviour
         if (_minute == -1)
         {
             _minute = minute;
+            _minuteStart = now;
             _mutedAtMinuteStart = LogFilter.Muted;
             return;
         }
         if (minute != _minute)
         {
             var mutedInMinute = LogFilter.Muted - _mutedAtMinuteStart;
-            // The line is labelled with the minute that just ended, and frames are divided by 60,
-            // so 4320 frames gives 72.0 img/s.
-            Write($"MIN  {DateTime.Now.AddMinutes(-1):HH:mm}  {_frames / 60.0,5:0.0} img/s | " +
+            // The line is labelled with the minute that just ended, and frames are divided by the
+            // seconds counted, so 4320 frames over 60 s gives 72.0 img/s.
+            Write($"MIN  {DateTime.Now.AddMinutes(-1):HH:mm}  {_frames / (now - _minuteStart),5:0.0} img/s | " +
                 $"pire {_worst * 1000.0,5:0} ms | gels {_hitches} | GC {_gcInMinute} | " +
                 $"{GC.GetTotalMemory(false) / 1048576} Mo | messages coupés {mutedInMinute}");
             _minute = minute;
+            _minuteStart = now;
             _frames = 0;
             _hitches = 0;
             _gcInMinute = 0;
