@@ -1,4 +1,4 @@
-// VR aim assist and hand ray (job 12): LCVR's right-hand controller hovers and grabs through the
+// VR aim assist and hand ray: LCVR's right-hand controller hovers and grabs through the
 // swapped ray; items, doors and walls placed around the hand, whose pose the test sets.
 using System;
 using System.Collections.Generic;

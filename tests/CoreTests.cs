@@ -1,4 +1,4 @@
-// Jobs 1-6: load, muted spam, session log, hitches, round markers, ghost items.
+// Load, muted spam, session log, hitches, round markers, ghost items.
 using System;
 using System.IO;
 using System.Linq;

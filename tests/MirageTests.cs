@@ -1,4 +1,4 @@
-// Job 11: Mirage's voices go quiet on this client while a mob chases you, stands in plain sight
+// Mirage's voices go quiet on this client while a mob chases you, stands in plain sight
 // or is part of a crowd; each phrase decides again.
 using System.Collections.Generic;
 using UnityEngine;

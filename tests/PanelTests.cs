@@ -1,4 +1,4 @@
-// VR terminal panel (job 7): opened beside LCVR's keyboard, driven by clicks on its buttons as the
+// VR terminal panel: opened beside LCVR's keyboard, driven by clicks on its buttons as the
 // VR pointer would, checked on what the player sees (terminal screen, panel labels, credits, rays).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Spectator (job 10): fog and light on death, mobs on the left trigger (SpectateEnemy's [Enemies]
+// Spectator: fog and light on death, mobs on the left trigger (SpectateEnemy's [Enemies]
 // filter), the right trigger, revive. Death and revive go through the game's player; the triggers
 // are LCVR's methods, called as its input does.
 using System;
