@@ -380,16 +380,16 @@ internal class TerminalPanel : MonoBehaviour
         // high in world space.
         float s = transform.lossyScale.x;
         float w = W * s, h = H * s;
-        // `left` is true for any PanelSide value other than "Left" (case-insensitive). In that
+        // `onRight` is true for any PanelSide value other than "Left" (case-insensitive). In that
         // case the panel goes past the keyboard's bottom-right corner, in the +right direction.
         // For "Left" it goes from the bottom-left corner in the -right direction.
-        bool left = !string.Equals(Plugin.PanelSide.Value, "Left", StringComparison.OrdinalIgnoreCase);
+        bool onRight = !string.Equals(Plugin.PanelSide.Value, "Left", StringComparison.OrdinalIgnoreCase);
         float gap = 0.03f;
-        Vector3 anchor = left ? c[3] : c[0];
+        Vector3 anchor = onRight ? c[3] : c[0];
         // The centre sits w/2 + 0.03 beyond the chosen corner and h/2 up, so the panel's bottom
         // lines up with the keyboard's bottom. Example: w = 0.38 puts the centre 0.22 from the
         // corner.
-        Vector3 pos = anchor + (left ? 1f : -1f) * right * (gap + w / 2f) + up * (h / 2f);
+        Vector3 pos = anchor + (onRight ? 1f : -1f) * right * (gap + w / 2f) + up * (h / 2f);
         // Config offsets are added along the keyboard's own right, up and normal axes.
         pos += right * Plugin.PanelOffsetX.Value + up * Plugin.PanelOffsetY.Value + zAxis * Plugin.PanelOffsetZ.Value;
         transform.position = pos;
@@ -398,8 +398,8 @@ internal class TerminalPanel : MonoBehaviour
         {
             // Hinge point: the panel edge nearest the keyboard. The yaw sign is mirrored between
             // the two sides, so one config angle folds either side the same way.
-            Vector3 center = left ? (pos - right * (w / 2f)) : (pos + right * (w / 2f));
-            transform.RotateAround(center, up, left ? Plugin.PanelYaw.Value : -Plugin.PanelYaw.Value);
+            Vector3 center = onRight ? (pos - right * (w / 2f)) : (pos + right * (w / 2f));
+            transform.RotateAround(center, up, onRight ? Plugin.PanelYaw.Value : -Plugin.PanelYaw.Value);
         }
     }
 
@@ -610,7 +610,7 @@ internal class TerminalPanel : MonoBehaviour
     }
 
     /// <summary>Grille 2 x Rows paginée avec pied fixe (navigation + confirmer / annuler).</summary>
-    private void BuildGrid(string key, List<Entry> entries, string emptyText, int rows = 10)
+    private void BuildGrid(string key, List<Entry> entries, string emptyText, int rows = Rows)
     {
         // Entries fill by column: the first `rows` go down the left column, then the right one.
         // Example: 25 entries with rows 10 gives 2 pages, and page 2 shows entries 21-25 in the
@@ -1287,8 +1287,8 @@ internal class TerminalPanel : MonoBehaviour
     // Un texte neuf : libellé ou texte d'un bouton.
     private TextMeshProUGUI NewText(Transform parent, float x, float y, float w, float h)
     {
-        var tgo = Rect("Texte", parent, x, y, w, h);
-        var t = tgo.gameObject.AddComponent<TextMeshProUGUI>();
+        var rt = Rect("Texte", parent, x, y, w, h);
+        var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
         if (_font != null) t.font = _font;
         t.color = TextCol;
         // Long labels end with an ellipsis instead of overflowing the cell.
