@@ -78,7 +78,7 @@ namespace TrucTweaks
             if (_instance == null || __instance == null || __instance != Local) return;
             __state = __instance.currentlyHeldObjectServer;
             if (__state != null)
-                Log($"objet consommé : {N(__state)} | {State(__instance, __state)}");
+                Log($"objet consommé : {ItemName(__state)} | {State(__instance, __state)}");
         }
 
         static void DestroySlotPrefix(PlayerControllerB __instance, int __0, out GrabbableObject __state)
@@ -91,7 +91,7 @@ namespace TrucTweaks
             // slot; for example, an index equal to ItemSlots.Length picks ItemOnlySlot.
             __state = slots != null && __0 >= 0 && __0 < slots.Length ? slots[__0] : __instance.ItemOnlySlot;
             if (__state != null)
-                Log($"objet retiré de l'inventaire : {N(__state)} | {State(__instance, __state)}");
+                Log($"objet retiré de l'inventaire : {ItemName(__state)} | {State(__instance, __state)}");
         }
 
         static void ConsumedPostfix(PlayerControllerB __instance, GrabbableObject __state)
@@ -117,8 +117,8 @@ namespace TrucTweaks
             catch (Exception e) { Log("masquage immédiat impossible : " + e.Message); }
 
             // The name is taken now, because once the object is destroyed the Unity null check
-            // turns true and N would only return its placeholder.
-            _instance.StartCoroutine(CheckLater(__instance, __state, N(__state)));
+            // turns true and ItemName would only return its placeholder.
+            _instance.StartCoroutine(CheckLater(__instance, __state, ItemName(__state)));
         }
 
         /// <summary>Trace la demande de destruction reçue de l'hôte pour le joueur local.</summary>
@@ -169,7 +169,7 @@ namespace TrucTweaks
             return false;
         }
 
-        static string N(GrabbableObject o)
+        static string ItemName(GrabbableObject o)
         {
             if (o == null) return "rien";
             // Uses the item name, or the object name when itemProperties is null, followed by #
@@ -186,8 +186,8 @@ namespace TrucTweaks
                 // network spawn state, so one log line shows where the two views disagree.
                 bool host = Unity.Netcode.NetworkManager.Singleton != null && Unity.Netcode.NetworkManager.Singleton.IsHost;
                 bool net = o != null && o.NetworkObject != null && o.NetworkObject.IsSpawned;
-                return $"emplacement={p.currentItemSlot} tenu(client)={N(p.currentlyHeldObject)} tenu(serveur)={N(p.currentlyHeldObjectServer)} "
-                     + $"utilitaire={N(p.ItemOnlySlot)} enMain={p.isHoldingObject} hôte={host}"
+                return $"emplacement={p.currentItemSlot} tenu(client)={ItemName(p.currentlyHeldObject)} tenu(serveur)={ItemName(p.currentlyHeldObjectServer)} "
+                     + $"utilitaire={ItemName(p.ItemOnlySlot)} enMain={p.isHoldingObject} hôte={host}"
                      + (o == null ? "" : $" | objet: tenuPar={(o.playerHeldBy == null ? "personne" : o.playerHeldBy.playerUsername)} "
                        + $"isHeld={o.isHeld} réseau={(net ? "actif" : "inactif")} parent={(o.transform.parent ? o.transform.parent.name : "aucun")}");
             }

@@ -71,10 +71,9 @@ internal static class LogFilter
         {
             return false;
         }
-        var start = StringComparison.Ordinal;
         foreach (var prefix in _prefixes)
         {
-            if (s.StartsWith(prefix, start))
+            if (s.StartsWith(prefix, StringComparison.Ordinal))
             {
                 Muted++;
                 return true;

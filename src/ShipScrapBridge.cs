@@ -44,7 +44,7 @@ namespace TrucTweaks
                 var inventory = AccessTools.TypeByName("ShipInventoryUpdated.Scripts.Inventory");
                 var item = AccessTools.TypeByName("ShipInventoryUpdated.Objects.ItemData");
 
-                var gi = monitors == null ? null : AccessTools.Method(monitors, "UpdateGenericTextList");
+                var updateTextList = monitors == null ? null : AccessTools.Method(monitors, "UpdateGenericTextList");
                 _shipTexts = monitors == null ? null : AccessTools.Field(monitors, "_shipScrapMonitorTexts");
                 _giUpdate = monitors == null ? null : AccessTools.Method(monitors, "UpdateCalculatedScrapMonitors",
                                                                          new[] { typeof(bool) });
@@ -56,13 +56,13 @@ namespace TrucTweaks
                 // Only these four members are required. If the update method, instance or
                 // stored-items members are missing, the totals are still added, but the monitor is
                 // not refreshed when the hatch changes.
-                if (gi == null || _shipTexts == null || _getItems == null || _scrapValue == null)
+                if (updateTextList == null || _shipTexts == null || _getItems == null || _scrapValue == null)
                 {
                     Plugin.Log.LogWarning("Écran SHIP SCRAP : version de GeneralImprovements ou ShipInventory "
                                           + "inattendue, ajout de la trappe désactivé.");
                     return;
                 }
-                h.Patch(gi, prefix: new HarmonyMethod(typeof(ShipScrapBridge), nameof(Prefix)));
+                h.Patch(updateTextList, prefix: new HarmonyMethod(typeof(ShipScrapBridge), nameof(Prefix)));
                 Plugin.Log.LogInfo("Écran SHIP SCRAP : la valeur de la trappe sera ajoutée.");
             }
             catch (Exception e) { Plugin.Log.LogWarning("Écran SHIP SCRAP : patch impossible : " + e.Message); }
@@ -90,8 +90,8 @@ namespace TrucTweaks
                 // of 80 becomes "$200". If the digits do not fit in an int, TryParse fails and the
                 // amount is left as is.
                 var m = Money.Match(__1);
-                if (m.Success && int.TryParse(m.Groups[1].Value, out int gi))
-                    __1 = __1.Substring(0, m.Index) + "$" + (gi + value) + __1.Substring(m.Index + m.Length);
+                if (m.Success && int.TryParse(m.Groups[1].Value, out int amount))
+                    __1 = __1.Substring(0, m.Index) + "$" + (amount + value) + __1.Substring(m.Index + m.Length);
 
                 // For example, "(3 ITEMS)" with 2 items in the hatch becomes "(5 ITEMS)". Text
                 // without this pattern keeps its count.
